@@ -35,8 +35,8 @@ public class WizardTests {
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
     }
 
-    // Mono's WinForms posts await continuations to the first thread that ran a message loop, so
-    // every wizard runs on this one STA thread, one after another.
+    // Under Mono, a wizard run on a second thread never got past its first await, so every wizard
+    // runs on this one STA thread, one after another.
     private static readonly BlockingCollection<Action> Ui = StartUi();
 
     private static BlockingCollection<Action> StartUi() {
@@ -73,7 +73,7 @@ public class WizardTests {
         internal int Finish() {
             for (int i = 0; i < 600 && Get<int>("page") != 4; i++) Thread.Sleep(100);
             Assert.Equal(4, Get<int>("page"));
-            Result = Get<Label>("title").Text;
+            Result = (string)form.Invoke(new Func<object>(() => Get<Label>("title").Text));
             form.Invoke(new Action(form.Close));
             Assert.True(closed.Wait(TimeSpan.FromSeconds(30)));
             return (int)Wizard.GetProperty("ExitCode", Members).GetValue(form);
